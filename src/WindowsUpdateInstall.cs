@@ -24,7 +24,7 @@ internal static class WindowsUpdateInstall {
     /// Returns the current installation only when it matches the given executable and its folder
     /// holds the worker executable; otherwise null.
     /// </summary>
-    internal static Installation FindInstallation(InstallationStore store, string executable) {
+    internal static Installation? FindInstallation(InstallationStore store, string executable) {
         var current = store.Current();
         return current is null || !InstallationStore.SamePath(current.Executable, executable) || !File.Exists(Path.Combine(current.Directory, WorkerName)) ? null : current;
     }
