@@ -225,7 +225,8 @@ internal sealed class InstallationStore(string? root = null, string? testRegistr
         {
             File.Delete(file);
         }
-        catch (IOException) when (SamePath(file, Environment.ProcessPath))
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException
+            && SamePath(file, Environment.ProcessPath))
         {
             DeleteAfterExit(file);
         }
