@@ -62,9 +62,9 @@ public sealed class OrbitScene : FrameworkElement
     }
     /// <summary>
     /// With motion off, RenderFrame stops easing and OnRender uses time 0, so the scene holds a
-    /// fixed centred pose.
+    /// fixed centred pose, with phase and energy snapped to their targets.
     /// </summary>
-    internal void SetMotion(bool enabled) { _animate = enabled; if (!enabled) _currentPointer = default; InvalidateVisual(); }
+    internal void SetMotion(bool enabled) { _animate = enabled; if (!enabled) { _currentPointer = default; _phase = _targetPhase; _energy = _targetEnergy; } InvalidateVisual(); }
     internal void SetPhase(int page, bool active)
     {
         // Energy is 1 when active, 0.35 on page 4 when idle, and 0 otherwise.
