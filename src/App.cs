@@ -33,7 +33,7 @@ internal sealed class InstallationStore(string? root = null, string? testRegistr
 
     internal string Root { get; } = root ?? Path.Combine(Local, "Lorrevio", "Installer");
     private readonly string _registryRoot =
-        testRegistry ?? @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LorrevioMessenger";
+        testRegistry ?? UninstallRoot + "LorrevioMessenger";
     private readonly string _startLink = Path.Combine(testShortcuts
         ?? Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Lorrevio Messenger.lnk");
     private readonly string _desktopLink = Path.Combine(testShortcuts

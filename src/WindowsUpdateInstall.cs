@@ -83,7 +83,7 @@ internal static class WindowsUpdateInstall {
             InstallationStore.Write(Path.Combine(work, ReleaseName), release);
             // The stage carries the new installation record, so it sits inside the target folder
             // after the swap.
-            InstallationStore.Write(Path.Combine(transaction.Stage, ".lorrevio-installation.json"), next);
+            InstallationStore.Write(Path.Combine(transaction.Stage, InstallationStore.Marker), next);
             await CopyAsync(maintenance, store.Maintenance(id), token);
             // A cancellation arriving after the last copy still aborts and goes through recovery
             // instead of returning the transaction.
