@@ -32,7 +32,7 @@ internal sealed class InstallationStore(string? root = null, string? testRegistr
     internal const string Marker = ".lorrevio-installation.json";
 
     internal string Root { get; } = root ?? Path.Combine(Local, "Lorrevio", "Installer");
-    private readonly string _registryRoot =
+    private readonly string _uninstallKey =
         testRegistry ?? UninstallRoot + "LorrevioMessenger";
     private readonly string _startLink = Path.Combine(testShortcuts
         ?? Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Lorrevio Messenger.lnk");
@@ -296,7 +296,7 @@ internal sealed class InstallationStore(string? root = null, string? testRegistr
             {
                 return;
             }
-            Registry.CurrentUser.DeleteSubKeyTree(_registryRoot, throwOnMissingSubKey: false);
+            Registry.CurrentUser.DeleteSubKeyTree(_uninstallKey, throwOnMissingSubKey: false);
             UpdateShortcut(_startLink, null, replaced.Executable);
             UpdateShortcut(_desktopLink, null, replaced.Executable);
             if (_writeProtocol)
@@ -306,7 +306,7 @@ internal sealed class InstallationStore(string? root = null, string? testRegistr
             File.Delete(StateFile);
             return;
         }
-        using (var key = Registry.CurrentUser.CreateSubKey(_registryRoot)!)
+        using (var key = Registry.CurrentUser.CreateSubKey(_uninstallKey)!)
         {
             // The quoted path is shared by both entries, so UninstallString reads like
             // "\"...\VelteVan-<32 hex>.exe\" --remove".
