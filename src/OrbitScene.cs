@@ -76,22 +76,22 @@ public sealed class OrbitScene : FrameworkElement
     }
     internal void SetPalette(bool light)
     {
-        Color blue = light ? Color.FromRgb(32, 35, 44) : Color.FromRgb(226, 230, 246);
+        Color ink = light ? Color.FromRgb(32, 35, 44) : Color.FromRgb(226, 230, 246);
         Color surface = light ? Color.FromRgb(253, 253, 255) : Color.FromRgb(51, 53, 65);
         Color deep = light ? Color.FromRgb(225, 227, 233) : Color.FromRgb(23, 23, 29);
-        _ambient = Radial(surface, deep); _halo = Radial(WithAlpha(blue, light ? 58 : 42), WithAlpha(blue, 0));
-        _dots = Solid(WithAlpha(blue, 34));
+        _ambient = Radial(surface, deep); _halo = Radial(WithAlpha(ink, light ? 58 : 42), WithAlpha(ink, 0));
+        _dots = Solid(WithAlpha(ink, 34));
         _node = Solid(light ? Color.FromRgb(48, 52, 69) : Color.FromRgb(239, 242, 255));
-        _plate = Frozen(new Pen(Solid(WithAlpha(blue, light ? 24 : 38)), 1.1));
+        _plate = Frozen(new Pen(Solid(WithAlpha(ink, light ? 24 : 38)), 1.1));
         // The array is replaced rather than changed, and every pen is frozen.
         _ringPens = new Pen[3];
         for (int i = 0; i < _ringPens.Length; i++)
         {
             LinearGradientBrush gradient = new() { StartPoint = new(0, .85), EndPoint = new(1, .1) };
-            gradient.GradientStops.Add(new GradientStop(WithAlpha(blue, 16), 0));
-            gradient.GradientStops.Add(new GradientStop(WithAlpha(blue, i == 0 ? 145 : 103), .33));
-            gradient.GradientStops.Add(new GradientStop(WithAlpha(blue, 30), .71));
-            gradient.GradientStops.Add(new GradientStop(WithAlpha(blue, 90), 1));
+            gradient.GradientStops.Add(new GradientStop(WithAlpha(ink, 16), 0));
+            gradient.GradientStops.Add(new GradientStop(WithAlpha(ink, i == 0 ? 145 : 103), .33));
+            gradient.GradientStops.Add(new GradientStop(WithAlpha(ink, 30), .71));
+            gradient.GradientStops.Add(new GradientStop(WithAlpha(ink, 90), 1));
             _ringPens[i] = Frozen(new Pen(Frozen(gradient), i == 0 ? 1.18 : .9));
         }
         InvalidateVisual();
