@@ -40,13 +40,13 @@ internal static class WindowsUpdateInstall {
         var maintenance = store.Maintenance(current.Generation);
         InstallationStore.NoReparsePoints(maintenance);
         var maintenanceBytes = new FileInfo(maintenance).Length;
-        var common = new DriveInfo(Path.GetPathRoot(store.Root)!);
+        var storeDrive = new DriveInfo(Path.GetPathRoot(store.Root)!);
         var releaseBytes = release.Files.Sum(file => file.Bytes);
         var backupBytes = maintenanceBytes + new FileInfo(Path.Combine(directory, WorkerName)).Length + 32L * 1024 * 1024;
         // Example: a 200 MB release, 1 MB maintenance file and 2 MB worker give backupBytes of 35
         // MB. With the store on the install drive, that drive needs 267 MB free and the store's
         // drive needs 35 MB. On separate drives, the install drive needs 232 MB.
-        if (target.AvailableFreeSpace < releaseBytes + 32L * 1024 * 1024 + (target.Name == common.Name ? backupBytes : 0) || common.AvailableFreeSpace < backupBytes)
+        if (target.AvailableFreeSpace < releaseBytes + 32L * 1024 * 1024 + (target.Name == storeDrive.Name ? backupBytes : 0) || storeDrive.AvailableFreeSpace < backupBytes)
             throw new InstallerException("Недостаточно места для обновления и резервной копии.");
         var id = Guid.NewGuid();
         // The new generation equals the transaction id, which ApplyAsync checks before swapping.
